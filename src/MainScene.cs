@@ -1,0 +1,5 @@
+using MarkLight;
+
+public class MainScene : View 
+{
+}
