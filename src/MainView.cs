@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using FileBrowserNameSpace;
+using MMMNetwork;
 using MarkLight;
 using MarkLight.Views.UI;
 using UnityEngine;

@@ -11,7 +11,6 @@ using MMMNetwork;
 using RuntimeAudioClipLoader;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityToolbag;
 using Object = UnityEngine.Object;
