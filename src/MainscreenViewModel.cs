@@ -80,6 +80,7 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 	private Session.SubliminalSettings _imageSubliminalsSettings;
 	private string temporarysessionPath;
 	private string sessionName;
+	private string sessionFilePath;
 	private SessionModel _currentSession;
 
 	public string Title {
@@ -331,6 +332,7 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 		Debug.Log("OnClickNew");
 		ResetTempFolder();
 		sessionName = "unnamed";
+		sessionFilePath = null;
 		SessionModel newSession = new SessionModel();
 		newSession.Title = "Title...";
 		newSession.Description = "Description...";
@@ -362,6 +364,12 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 
 	public void OnClickSave() {
 		Debug.Log("OnClickSave");
+		if (sessionFilePath == null) {
+			OnClickSaveAs();
+			return;
+		}
+
+		SaveSession(sessionFilePath);
 	}
 
 	public void OnClickSaveAs() {
@@ -376,6 +384,7 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 
 				PlayerPrefs.SetString(prefSessionPath, Path.GetDirectoryName(filePath));
 				SaveSession(filePath);
+				sessionFilePath = filePath;
 			});
 	}
 
@@ -636,7 +645,7 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 		if (isOldFile) {
 			try {
 				// keeping old file format
-				File.Copy(filePath, temporarysessionPath + temporaryDataname, true);
+				File.Copy(filePath, temporarysessionPath + temporaryDataname + "core", true);
 				Directory.CreateDirectory(temporarysessionPath + sessionName);
 			} catch (Exception e) {
 				Debug.LogError(e);
@@ -671,6 +680,7 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 		CurrentSession = newSession;
 		sessionLoadState = SessionLoadState.NORMAL_SESSION_OPEN;
 		UpdateGuiForSessionLoadState();
+		sessionFilePath = filePath;
 	}
 
 	string FindFinalFileInPath(string targetFolder) {
@@ -704,6 +714,7 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 		SessionModel newSession = new SessionModel();
 		newSession.LoadSessionFromFinalData(sessionData);
 		CurrentSession = newSession;
+		sessionFilePath = null;
 		sessionLoadState = SessionLoadState.FINAL_SESSION_LOADED;
 		UpdateGuiForSessionLoadState();
 	}
