@@ -68,7 +68,7 @@ public static class EditorHost
     }
 
     // replaces the scene before, if any, and starts the new one
-    public static MainscreenViewModel BuildScene()
+    public static void BuildScene()
     {
         foreach (object old in Objects.Values)
         {
@@ -76,7 +76,7 @@ public static class EditorHost
         }
         Objects.Clear();
 
-        MainscreenViewModel main = (MainscreenViewModel)Load(typeof(MainscreenViewModel), "Main");
+        Load(typeof(MainscreenViewModel), "Main");
         Load(typeof(MMMServer), "MMMServer");
         Load(typeof(ConsoleProRemoteServer), "ConsoleProRemoteServer");
         Load(typeof(Dispatcher), "Dispatcher");
@@ -86,7 +86,6 @@ public static class EditorHost
 
         Call("Awake");
         Call("Start");
-        return main;
     }
 
     private static Component Load(Type type, string name)

@@ -184,23 +184,16 @@ namespace UnityEngine
         }
     }
 
+    // the sprite's area and pivot: nothing reads them here
     public struct Rect
     {
-        public float x, y, width, height;
-
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
         }
     }
 
     public struct Vector2
     {
-        public float x, y;
-
         public static Vector2 zero => new Vector2();
     }
 
