@@ -60,7 +60,8 @@ public class MainView : MarkLight.Views.UI.UIView, IMainView {
         base.Initialize();
         this._CurrentSession = new _SessionModel();
         _CurrentSession.Value = new SessionModel();
-
+        ResetTempFolder();
+        sessionName = "unnamed";
     }
 
     void SyncUI() {
@@ -99,6 +100,7 @@ public class MainView : MarkLight.Views.UI.UIView, IMainView {
         _CurrySession = newSession;
         Title.Value = newSession.Title;
         Description.Value = newSession.Description;
+        AudioFile.Value = string.Empty;
         Subliminals.Value = string.Empty;
 
     }
@@ -288,7 +290,7 @@ public class MainView : MarkLight.Views.UI.UIView, IMainView {
         var targetDir = temporarysessionPath;
 
         // is the file a zip archive or a raw core file?
-        BinaryFormatter bf = new BinaryFormatter();
+        BinaryFormatter bf = new BinaryFormatter { Binder = new SessionFileBinder() };
         FileStream file = File.Open(filePath, FileMode.Open);
 
         bool success = false;
@@ -321,12 +323,14 @@ public class MainView : MarkLight.Views.UI.UIView, IMainView {
 
         string read_path = temporarysessionPath + fullFileName;
 
-        bf = new BinaryFormatter();
+        bf = new BinaryFormatter { Binder = new SessionFileBinder() };
         file = File.Open(read_path, FileMode.Open);
-        Session sessionData = (Session)bf.Deserialize(file);
-
-
-        file.Close();
+        Session sessionData;
+        try {
+            sessionData = (Session)bf.Deserialize(file);
+        } finally {
+            file.Close();
+        }
         SessionModel CurrentSessionFromLoadingCore = new SessionModel();
         CurrentSessionFromLoadingCore.LoadSessionFromData(sessionData);
         CurrentSession = CurrentSessionFromLoadingCore;

@@ -567,11 +567,14 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 		BinaryFormatter bf = new BinaryFormatter();
 		//Create empty file
 		FileStream file = File.Create(saveFilePath + copiedDataFilename);
-		// serialize session data and save to file;
-		Session dataToSave = CurrentSession.CreateSessionData();
+		try {
+			// serialize session data and save to file;
+			Session dataToSave = CurrentSession.CreateSessionData();
 
-		bf.Serialize(file, dataToSave);
-		file.Close();
+			bf.Serialize(file, dataToSave);
+		} finally {
+			file.Close();
+		}
 
 		Debug.Log("trying to save to: " + filePath);
 		if (File.Exists(filePath)) {
@@ -630,7 +633,7 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 		string temporaryDataname = Path.GetFileName(filePath);
 		ResetTempFolder();
 
-		BinaryFormatter bf = new BinaryFormatter();
+		BinaryFormatter bf = new BinaryFormatter { Binder = new SessionFileBinder() };
 		FileStream coreFile = File.Open(filePath, FileMode.Open);
 		bool isOldFile = false;
 		try {
@@ -670,10 +673,14 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 		}
 
 		// data is there	
-		bf = new BinaryFormatter();
+		bf = new BinaryFormatter { Binder = new SessionFileBinder() };
 		coreFile = File.Open(datafilename, FileMode.Open);
-		Session sessionData = (Session) bf.Deserialize(coreFile);
-		coreFile.Close();
+		Session sessionData;
+		try {
+			sessionData = (Session) bf.Deserialize(coreFile);
+		} finally {
+			coreFile.Close();
+		}
 
 		SessionModel newSession = new SessionModel();
 		newSession.LoadSessionFromData(sessionData);
@@ -706,10 +713,14 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 	}
 
 	void OpenFinalizedSession(string finalDescription) {
-		BinaryFormatter bf = new BinaryFormatter();
+		BinaryFormatter bf = new BinaryFormatter { Binder = new SessionFileBinder() };
 		FileStream coreFile = File.Open(finalDescription, FileMode.Open);
-		FinalSessionDescription sessionData = (FinalSessionDescription) bf.Deserialize(coreFile);
-		coreFile.Close();
+		FinalSessionDescription sessionData;
+		try {
+			sessionData = (FinalSessionDescription) bf.Deserialize(coreFile);
+		} finally {
+			coreFile.Close();
+		}
 
 		SessionModel newSession = new SessionModel();
 		newSession.LoadSessionFromFinalData(sessionData);

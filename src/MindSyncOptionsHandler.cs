@@ -64,8 +64,8 @@ public class MindSyncOptionsHandler : MonoBehaviour
         float val;
         bool success = float.TryParse(text, out val);
 
-        bool wakeFrequencyValid = IsPositiveFloat(WakeFrequencyInput.text);
-        if (success && wakeFrequencyValid)
+        bool tranceFrequencyValid = IsPositiveFloat(TranceFrequencyInput.text);
+        if (success && tranceFrequencyValid)
         {
             float tranceFrequency;
             float.TryParse(TranceFrequencyInput.text, out tranceFrequency);

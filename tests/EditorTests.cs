@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using MMMNetwork;
@@ -186,6 +187,26 @@ public class EditorTests : IDisposable
 
         Assert.Equal("Old one", Text("Main.TitleInput"));
         Assert.True(Active("Main.FeaturesRoot"));
+
+        // a file of another type is refused before that type is built
+        using (FileStream other = File.Create(folder + "/other.mmm"))
+        {
+            new BinaryFormatter().Serialize(other, new NotASession());
+        }
+        Assert.Throws<TargetInvocationException>(() => Click("Main.OnClickLoad", folder + "/other.mmm"));
+        Assert.False(NotASession.Built);
+    }
+
+    [Serializable]
+    private class NotASession
+    {
+        public static bool Built;
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            Built = true;
+        }
     }
 
     [Fact]
