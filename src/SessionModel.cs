@@ -39,32 +39,32 @@ public class SessionModel
 
     public Session CreateSessionData()
     {
-        Session Session = new Session();
-        Session.Name = title;
-        Session.Description = description;
-        Session.audiofile = new Session.AudioFile();
-        Session.audiofile.Path = audioFile;
+        Session session = new Session();
+        session.Name = title;
+        session.Description = description;
+        session.audiofile = new Session.AudioFile();
+        session.audiofile.Path = audioFile;
 
-        Session.textSubliminals = new Session.TextSubliminals();
-        Session.textSubliminals.Subliminals = subliminals;
+        session.textSubliminals = new Session.TextSubliminals();
+        session.textSubliminals.Subliminals = subliminals;
 
-        Session.HypnoticEffect = hypnoticEffect;
-        Session.mindSyncSettings = (mindSyncSettings == null) ? new Session.MindSyncSettings() : mindSyncSettings;
+        session.HypnoticEffect = hypnoticEffect;
+        session.mindSyncSettings = (mindSyncSettings == null) ? new Session.MindSyncSettings() : mindSyncSettings;
 
-        Session.IsLooping = isLooping;
+        session.IsLooping = isLooping;
 
-        Session.textScript = textScript;
+        session.textScript = textScript;
 
-        Session.ContainsIconPng = IconSprite != null;
+        session.ContainsIconPng = IconSprite != null;
         if(IconSprite != null)
         {
-            Session.IconData = IconSprite.texture.EncodeToPNG();
+            session.IconData = IconSprite.texture.EncodeToPNG();
         }
 
-        Session.TextSubliminalsSettings = textSubliminalsSettings;
-        Session.ImageSubliminalsSettings = imageSubliminalsSettings;
+        session.TextSubliminalsSettings = textSubliminalsSettings;
+        session.ImageSubliminalsSettings = imageSubliminalsSettings;
 
-        return Session;
+        return session;
     }
 
     public void LoadSessionFromData(Session data)
