@@ -284,11 +284,6 @@ public class MainView : MarkLight.Views.UI.UIView, IMainView {
 
         ResetTempFolder();
 
-        //Extract Zip
-        var sourceZip = filePath;
-
-        var targetDir = temporarysessionPath;
-
         // is the file a zip archive or a raw core file?
         BinaryFormatter bf = new BinaryFormatter { Binder = new SessionFileBinder() };
         FileStream file = File.Open(filePath, FileMode.Open);
@@ -312,7 +307,7 @@ public class MainView : MarkLight.Views.UI.UIView, IMainView {
             }
         } else {
             int[] testResult = new int[1];
-            lzip.decompress_File(sourceZip, targetDir, testResult, null, null, null);
+            lzip.decompress_File(filePath, temporarysessionPath, testResult, null, null, null);
 
             fullFileName += "core";
         }

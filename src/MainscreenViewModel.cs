@@ -644,7 +644,6 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 
 		coreFile.Close();
 
-		string sessionFile = null;
 		if (isOldFile) {
 			try {
 				// keeping old file format
@@ -658,7 +657,6 @@ public class MainscreenViewModel : MonoBehaviour, IMainView
 			int[] out_size = new int[1];
 
 			lzip.decompress_File(filePath, temporarysessionPath, out_size, null, null, null);
-			sessionFile = temporaryDataname;
 			temporaryDataname += "core";
 			if (SublimPicsHandler && SublimPicsHandler.gameObject.activeInHierarchy && SublimPicsHandler.gameObject.activeSelf) {
 				SublimPicsHandler.UpdateList();

@@ -97,9 +97,8 @@ public class SessionModel
     {
         if (containsIconPng)
         {
-            byte[] fileData = iconData;
             Texture2D texture = new Texture2D(2, 2);
-            texture.LoadImage(fileData); //..this will auto-resize the texture dimensions.
+            texture.LoadImage(iconData); //..this will auto-resize the texture dimensions.
             IconSprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2());
         }
         else
